@@ -80,15 +80,65 @@ public class StudioTests
             type("{\"type\":\"assistant-live-state\",\"active\":false}");
             Until(() => tray.Text == "TALRETO — голосовой эфир выключен");
 
+            // Here no installed program is found, and an id from no list is refused.
+            type("{\"type\":\"assistant-apps\",\"request_id\":\"a1\"}");
+            Until(() => page.Text.Contains("{\"type\":\"assistant-apps\",\"request_id\":\"a1\",\"ok\":true,\"data\":[],\"error\":null}"));
+            type("{\"type\":\"assistant-app-launch\",\"request_id\":\"a2\",\"id\":\"x\"}");
+            Until(() => page.Text.Contains("\"request_id\":\"a2\",\"ok\":false,\"data\":null,\"error\":\"Программа не найдена. Обновите список в настройках.\"}"));
+
             window.Close();
             Until(() => !window.Visible);
             Assert.False(window.IsDisposed);
+            // A second start signals the restore event.
+            restore.Set();
+            Until(() => window.Visible);
             var exit = (Task<bool>)typeof(StudioWindow).GetMethod("ConfirmExit", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, null);
             Until(() => exit.IsCompleted);
             Assert.True(exit.Result);
             var backend = ((Process)Field(Field(window, "backend"), "process")).Id;
             window.Close();
             Until(() => window.IsDisposed && !Directory.Exists("/proc/" + backend));
+        }
+    }
+
+    [Fact]
+    public void StudioShowsTheErrorCardWithoutItsPythonAndRetryStartsIt()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        File.Copy(Path.Combine(Built, "TALRETO.pyz"), Path.Combine(root, "TALRETO.pyz"));
+        using (var restore = new EventWaitHandle(false, EventResetMode.AutoReset))
+        using (var window = new StudioWindow(root, restore))
+        {
+            window.Show();
+            var home = (StartupScreen)Field(window, "home");
+            Until(() => home.RetryButton.Visible && home.OpenLogButton.Visible);
+            Assert.Equal("Восстановите встроенный Python 3.11 из комплекта TALRETO.", ((Label)Field(home, "detail")).Text);
+            var python = Path.Combine(root, "ACE-Step", "python_embeded", "python.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(python));
+            File.Copy(Path.Combine(Built, "ACE-Step", "python_embeded", "python.exe"), python);
+            home.RetryButton.PerformClick();
+            Until(() => !home.Visible);
+            typeof(StudioWindow).GetField("exitRequested", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, true);
+            window.Close();
+        }
+    }
+
+    [Fact]
+    public void InstallerShowsItsOptionsAndEndsAnInstallInThePayloadsRefusal()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var setup = Assembly.LoadFrom(Path.Combine(Built, "../../../002_part/bin/Debug/TALRETO-setup.exe"));
+        using (var installer = (Form)Activator.CreateInstance(setup.GetType("Installer")))
+        {
+            installer.Show();
+            var title = (Label)Field(installer, "title");
+            Assert.Equal("Установка TALRETO", title.Text);
+            ((Button)Field(installer, "apply")).PerformClick();
+            Until(() => title.Text == "Не удалось установить TALRETO");
+            Assert.Equal("Выберите локальную папку на диске.", ((Label)Field(installer, "status")).Text);
+            Assert.True(((Control)Field(installer, "options")).Visible);
         }
     }
 }
