@@ -22,7 +22,7 @@ internal sealed class Installer : Form {
     /// </summary>
     private static readonly Color Ink = SystemInformation.HighContrast ? SystemColors.WindowText : Color.FromArgb(27, 25, 55);
     private static readonly Color Muted = SystemInformation.HighContrast ? SystemColors.WindowText : Color.FromArgb(90, 91, 116);
-    private static readonly Color Accent = SystemInformation.HighContrast ? SystemColors.Highlight : Color.FromArgb(91, 66, 207);
+    internal static readonly Color Accent = SystemInformation.HighContrast ? SystemColors.Highlight : Color.FromArgb(91, 66, 207);
     private static readonly Color Surface = SystemInformation.HighContrast ? SystemColors.Window : Color.FromArgb(255, 255, 255);
     private readonly RadioButton install = new InstallChoice("Полная установка", true);
     private readonly RadioButton verify = new InstallChoice("Проверка файлов", false);

@@ -23,11 +23,12 @@ internal sealed class InstallButton : Button {
     public InstallButton(bool primary) {
         Cursor = Cursors.Hand;
         FlatAppearance.BorderSize = primary ? 0 : 1;
-        FlatAppearance.BorderColor = SystemInformation.HighContrast ? SystemColors.WindowText : Color.FromArgb(214, 212, 228);
+        FlatAppearance.BorderColor = InstallSurface.Frame;
     }
 }
 
 internal sealed class InstallSurface : TableLayoutPanel {
+    internal static readonly Color Frame = SystemInformation.HighContrast ? SystemColors.WindowText : Color.FromArgb(214, 212, 228);
     private readonly bool accented;
 
     /// <summary>
@@ -44,7 +45,7 @@ internal sealed class InstallSurface : TableLayoutPanel {
         base.OnPaint(e);
         if (accented) return;
         var focused = ContainsFocus;
-        using (var pen = new Pen(SystemInformation.HighContrast ? SystemColors.WindowText : focused ? Color.FromArgb(91, 66, 207) : Color.FromArgb(214, 212, 228), focused ? 2 : 1))
+        using (var pen = new Pen(focused && !SystemInformation.HighContrast ? Installer.Accent : Frame, focused ? 2 : 1))
             e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
     }
 }
@@ -60,7 +61,7 @@ internal sealed class SetupSignal : Control {
         Margin = Padding.Empty;
         DoubleBuffered = true;
         AccessibleRole = AccessibleRole.StatusBar;
-        BackColor = SystemInformation.HighContrast ? SystemColors.Highlight : Color.FromArgb(91, 66, 207);
+        BackColor = Installer.Accent;
         ForeColor = SystemInformation.HighContrast ? SystemColors.HighlightText : Color.White;
     }
 

@@ -17,8 +17,8 @@ using Xunit;
 /// </summary>
 public class ProgramTests
 {
-    static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-    static readonly string Built = Path.Combine(Repo, "001_Talreto/bin/Debug");
+    static readonly string Built = StudioTests.Built;
+    static readonly string Repo = Path.GetFullPath(Path.Combine(Built, "../../.."));
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
 
     /// <summary>Calls a member of a type (static) or of an object, unwrapping what it throws.</summary>
@@ -66,13 +66,14 @@ public class ProgramTests
                     var view = (CoreWebView2)Make(typeof(CoreWebView2), new SynchronizationContext());
                     typeof(CoreWebView2).GetField("Show", Any).SetValue(view, (Action<string>)delegate (string line) { lock (replies) replies.Add(line); });
                     view.Navigate(new Uri(origin, "/chat").AbsoluteUri);
-                    for (var i = 0; i < 100 && !view.Source.EndsWith("/chat"); i++) Thread.Sleep(50);
+                    StudioTests.Until(() => view.Source.EndsWith("/chat"));
+                    Predicate<string> reply = line => line.StartsWith("host → page:");
                     using (var form = new System.Windows.Forms.Form())
                     {
                         new ProgramBridge(form, view, origin, token);
                         Call(view, "Input", "{\"type\":\"open-program-folder\",\"request_id\":\"r1\",\"chat_id\":\"c\",\"program_id\":\"p\"}");
-                        for (var i = 0; i < 100; i++) { lock (replies) { var reply = replies.Find(r => r.StartsWith("host → page:")); if (reply != null) return reply; } Thread.Sleep(50); System.Windows.Forms.Application.DoEvents(); }
-                        return null;
+                        StudioTests.Until(() => { lock (replies) return replies.Exists(reply); });
+                        lock (replies) return replies.Find(reply);
                     }
                 };
                 Assert.Equal("host → page: {\"type\":\"open-program-folder\",\"request_id\":\"r1\",\"ok\":false,\"data\":null,\"error\":\"Сначала сохраните проект.\"}", ask("right"));
@@ -111,7 +112,7 @@ public class ProgramTests
         Assert.ThrowsAny<CryptographicException>(() => offer("1.1.0", forged));
     }
 
-    static readonly Assembly Setup = Assembly.LoadFrom(Path.Combine(Repo, "002_part/bin/Debug/TALRETO-setup.exe"));
+    internal static readonly Assembly Setup = Assembly.LoadFrom(Path.Combine(Repo, "002_part/bin/Debug/TALRETO-setup.exe"));
     static readonly Type Payload = Setup.GetType("Payload");
 
     [Fact]

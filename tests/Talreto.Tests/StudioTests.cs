@@ -16,7 +16,10 @@ using Xunit;
 
 public class StudioTests
 {
-    static readonly string Built = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_Talreto/bin/Debug"));
+    internal static readonly string Built = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_Talreto/bin/Debug"));
+
+    /// <summary>Each test runs on its own thread; the windows' async work comes back to it through this context.</summary>
+    public StudioTests() { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); }
 
     [Fact]
     public void OwnedProcessLogsTheChildAndEndsItOnDispose()
@@ -43,9 +46,9 @@ public class StudioTests
         Assert.Equal(64, Convert.FromBase64String(CoreSeal.WebKey()).Length);
     }
 
-    static object Field(object owner, string name) { return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner); }
+    internal static object Field(object owner, string name) { return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner); }
 
-    static void Until(Func<bool> done)
+    internal static void Until(Func<bool> done)
     {
         for (var clock = Stopwatch.StartNew(); !done() && clock.Elapsed.TotalSeconds < 30; Thread.Sleep(20)) Application.DoEvents();
         Assert.True(done());
@@ -54,7 +57,6 @@ public class StudioTests
     [Fact]
     public void StudioStartsShowsTheOverviewFollowsTheVoiceSessionAndHidesToTheTray()
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using (var restore = new EventWaitHandle(false, EventResetMode.AutoReset))
         using (var window = new StudioWindow(Built, restore))
         {
@@ -104,7 +106,6 @@ public class StudioTests
     [Fact]
     public void StudioShowsTheErrorCardWithoutItsPythonAndRetryStartsIt()
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         File.Copy(Path.Combine(Built, "TALRETO.pyz"), Path.Combine(root, "TALRETO.pyz"));
@@ -128,9 +129,7 @@ public class StudioTests
     [Fact]
     public void InstallerShowsItsOptionsAndEndsAnInstallInThePayloadsRefusal()
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var setup = Assembly.LoadFrom(Path.Combine(Built, "../../../002_part/bin/Debug/TALRETO-setup.exe"));
-        using (var installer = (Form)Activator.CreateInstance(setup.GetType("Installer")))
+        using (var installer = (Form)Activator.CreateInstance(ProgramTests.Setup.GetType("Installer")))
         {
             installer.Show();
             var title = (Label)Field(installer, "title");
