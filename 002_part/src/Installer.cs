@@ -235,9 +235,10 @@ internal sealed class Installer : Form {
 
     /// <summary>
     /// The folder counts as an existing install when it contains the marker file. This reads the
-    /// disk on every call.
+    /// disk on every call. Text that is no valid path, such as a pasted path in quotes, counts as
+    /// no install, as File.Exists itself would answer.
     /// </summary>
-    private bool Updating { get { return File.Exists(Path.Combine(folder.Text.Trim(), "TALRETO.files")); } }
+    private bool Updating { get { try { return File.Exists(Path.Combine(folder.Text.Trim(), "TALRETO.files")); } catch (ArgumentException) { return false; } } }
 
     private void SetControls() {
         var running = active != null;
