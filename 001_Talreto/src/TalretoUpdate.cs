@@ -17,14 +17,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using System.Windows.Automation;
 using System.Web.Script.Serialization;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 internal static class TalretoUpdate
 {
@@ -204,13 +198,12 @@ internal static class TalretoUpdate
     /// </summary>
     public static async void Check(Form owner, string root, bool manual, Func<bool> ready, Func<Task<bool>> exit)
     {
-        Func<Release> request = () => Latest(root);
         if (checking) return;
         checking = true;
         string path = null; bool asked = false;
         try
         {
-            Release item = await Task.Run(request);
+            Release item = await Task.Run(() => Latest(root));
             // Stops quietly if the window is gone or hidden or the caller is not ready.
             if (owner.IsDisposed || !owner.Visible || !ready()) return;
             if (item == null)
