@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -208,8 +207,8 @@ namespace Talreto
 
             try
             {
-                var guide = Path.Combine(root, "TALRETO.pyz");
-                if (!File.Exists(guide)) throw new FileNotFoundException("Положите TALRETO.exe в основную папку проекта.", guide);
+                var package = Path.Combine(root, "TALRETO.pyz");
+                if (!File.Exists(package)) throw new FileNotFoundException("Положите TALRETO.exe в основную папку проекта.", package);
                 var logs = Path.Combine(root, "logs");
                 Directory.CreateDirectory(logs);
                 // A fresh GUID name per launch keeps a stale ready or error file from an earlier
@@ -234,7 +233,7 @@ namespace Talreto
                     Environment.SetEnvironmentVariable("TALRETO_WEB_KEY", CoreSeal.WebKey());
 
                     backend = new OwnedProcess(python,
-                        "-u -X utf8 " + Quote(guide) + " --ready-file " + Quote(readyFile),
+                        "-u -X utf8 " + Quote(package) + " --ready-file " + Quote(readyFile),
                         root, Path.Combine(logs, "desktop-backend.log"));
                 }
                 finally
@@ -373,7 +372,7 @@ namespace Talreto
                 // Navigating also starts the 30-second first-load window measured by pageStartup.
                 browser.CoreWebView2.Navigate(startUri.AbsoluteUri);
             }
-            catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+            catch (WebView2RuntimeNotFoundException)
             {
                 // Errors from a launch that was already superseded, or from a closing window, are
                 // dropped so they do not tear down the newer session.
@@ -556,9 +555,9 @@ namespace Talreto
                     // seconds even if the backend hangs.
                     request.Timeout = request.ReadWriteTimeout = 1200;
                     using (var response = request.GetResponse())
-                    using (var reader = new System.IO.StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                    using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
-                        var status = (Dictionary<string, object>)serializer.Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
+                        var status = serializer.Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
                         object state;
                         if (status == null || !status.TryGetValue("state", out state)) return null;
                         var value = state as string;
