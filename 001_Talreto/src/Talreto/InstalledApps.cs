@@ -32,12 +32,12 @@ namespace Talreto
         /// The short English words must stand alone or sit between spaces, dots, underscores or
         /// hyphens, so 'setup.exe' matches but 'Setupper' does not.
         /// </summary>
-        static readonly Regex Maintenance = new Regex(@"unins|uninst|деинстал|удалени|удалить|(?:^|[\s._-])(setup|installer|remove|repair|updater?)(?:$|[\s._-])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        static readonly Regex Maintenance = new Regex(@"unins|uninst|деинстал|удалени|удалить|(?:^|[\s._-])(setup|installer|remove|repair|updater?)(?:$|[\s._-])", IgnoreCase);
         /// <summary>
         /// Applies to every source that passes through IsExecutable, including files the user picks
         /// in Remember.
         /// </summary>
-        static readonly Regex SystemHelper = new Regex(@"\A(wscript|cscript|mshta|msiexec|rundll32|regsvr32|conhost|shutdown)\.exe\z", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        static readonly Regex SystemHelper = new Regex(@"\A(wscript|cscript|mshta|msiexec|rundll32|regsvr32|conhost|shutdown)\.exe\z", IgnoreCase);
         const string UserApps = @"Software\TALRETO\Applications";
         const string AppPaths = @"Software\Microsoft\Windows\CurrentVersion\App Paths";
         const RegexOptions IgnoreCase = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
@@ -77,8 +77,7 @@ namespace Talreto
                     TryRead(catalog.ReadPackages);
                     foreach (var hive in new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine })
                         foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 }) {
-                            var h = hive; var v = view;
-                            TryRead(delegate () { catalog.ReadPaths(h, v); });
+                            TryRead(delegate () { catalog.ReadPaths(hive, view); });
                         }
                     // Runs last; Executable returns the entry already present for the same id, so
                     // a program also found earlier keeps its earlier name.
