@@ -201,7 +201,7 @@ internal sealed class Installer : Form {
     /// Secondary buttons use the surface colour.
     /// </summary>
     private static Button ButtonFor(string text, bool primary) {
-        var button = new InstallButton(primary) {
+        return new InstallButton(primary) {
             Text = text,
             AutoSize = true,
             FlatStyle = FlatStyle.Flat,
@@ -213,7 +213,6 @@ internal sealed class Installer : Form {
             BackColor = primary ? Accent : Surface,
             ForeColor = primary ? (SystemInformation.HighContrast ? SystemColors.HighlightText : Color.White) : Ink
         };
-        return button;
     }
 
     private void DescribeMode() {
