@@ -6,7 +6,7 @@ that TalretoUpdate verifies, made with the private half of the stand-in release 
 (release-private.json, kept here only; release-public.xml is embedded in the programs); and
 /api/desktop/setup: the setup file itself.
 
-    python3 site.py --version 1.1.0 --setup ../../002_part/bin/Debug/TALRETO-setup.exe [--port 8765] [--key other.json]
+    python3 site.py --version 1.1.0 --setup ../../Setup/bin/Debug/TALRETO-setup.exe [--port 8765] [--key other.json]
 """
 import argparse
 import base64

@@ -112,7 +112,7 @@ public class ProgramTests
         Assert.ThrowsAny<CryptographicException>(() => offer("1.1.0", forged));
     }
 
-    internal static readonly Assembly Setup = Assembly.LoadFrom(Path.Combine(Repo, "002_part/bin/Debug/TALRETO-setup.exe"));
+    internal static readonly Assembly Setup = Assembly.LoadFrom(Path.Combine(Repo, "Setup/bin/Debug/TALRETO-setup.exe"));
     static readonly Type Payload = Setup.GetType("Payload");
 
     [Fact]

@@ -16,7 +16,7 @@ using Xunit;
 
 public class StudioTests
 {
-    internal static readonly string Built = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_Talreto/bin/Debug"));
+    internal static readonly string Built = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../Talreto/bin/Debug"));
 
     /// <summary>Each test runs on its own thread; the windows' async work comes back to it through this context.</summary>
     public StudioTests() { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); }
